@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
+using Prirelix.UI.Util;
 
 namespace GaltaDex
 {
@@ -217,6 +218,31 @@ namespace GaltaDex
 		#endregion
 
     #region Event handlers
+    /// <summary>
+    /// Lists the fields, then embeds the box in the host window at _y, with x given by _pos from
+    /// the parent's client width.
+    /// </summary>
+    private unsafe void FieldSearchDlg_Load(object sender, System.EventArgs e)
+    {
+      SkinDotNet.ApplySkin(_skn, this);
+      _cboFields.Items.AddRange(_fields);
+      _cboFields.SelectedIndex  = 0;
+      SetEnabled();
+
+      WinApi.SetParent(this.Handle, _hParent);
+      WinApi.Rect rc;
+      WinApi.GetClientRect(_hParent, &rc);
+      int nWidth  = rc.right - rc.left;
+      int x       = _x;
+      switch( _pos )
+      {
+        case EmbedPosition.Left:    x = 0;                        break;
+        case EmbedPosition.Center:  x = (nWidth - Width) / 2;     break;
+        case EmbedPosition.Right:   x = nWidth - Width;           break;
+      }
+      this.Location = new Point(x, _y);
+    }
+
 		private void FieldSearchDlg_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			if( _settings == null )

@@ -4,7 +4,6 @@ using System.Runtime;
 using System.Windows.Forms;
 using Prirelix;
 using Prirelix.BriviRix;
-using SkinDotNet;
 
 namespace GaltaDex
 {

@@ -84,7 +84,7 @@ namespace QBInterface
             XmlAttribute attType = doc.CreateAttribute("Type");
             // Type holds the QBSteps value as an integer, which lets the stylesheet tell which
             // kind of data follows.
-            attType.Value = ((int)QBSteps.UpdateQBItem).ToString();
+            attType.Value = ((int)QBSteps.Inventory).ToString();
             parent.Attributes.Append(attType);
         }
     }
@@ -220,7 +220,7 @@ namespace QBInterface
             // Flag the type of error message
             XmlNode parent = nd.ParentNode;
             XmlAttribute attType = doc.CreateAttribute("Type");
-            attType.Value = ((int)QBSteps.Return).ToString();
+            attType.Value = ((int)QBSteps.ReturnA).ToString();
             parent.Attributes.Append(attType);
         }
     }

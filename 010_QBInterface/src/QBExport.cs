@@ -2164,7 +2164,7 @@ namespace QBInterface
 			string strNote = "#" + nTransNumber + " - Sale";
 			// This has to be set before ProcessTransactionTenders, because GetAccountID reads it
 			// to choose between the sale and return tender tables.
-			this._nAsStep = dNonLATotal > 0 ? (int)QBSteps.Sale :(int)QBSteps.Return;
+			this._nAsStep = dNonLATotal > 0 ? (int)QBSteps.Sale :(int)QBSteps.ReturnA;
 			strNote = "#" + nTransNumber + (dNonLATotal > 0 ? " - Sale" : " - Return");
 			IMsgSetRequest msgSetA = this._qbSession.CreateMsgSetRequest(1, 1);
 			msgSetA.Attributes.OnError = ENRqOnError.roeContinue;			
@@ -2449,8 +2449,8 @@ namespace QBInterface
 			this._err.Step = strWorkStage;
 			this._qbProgress.SetWorkStage(strWorkStage);
 			// Shows a one-based step number, for example "Step 1 of N" while _nStep is 0, where N
-			// is the numeric value of QBSteps.Final.
-			this._qbProgress.SetWorkStatus("Step " + (this._nStep + 1).ToString() + " of " + ((int)(QBSteps.Final)).ToString());
+			// is the numeric value of QBSteps.StepCount.
+			this._qbProgress.SetWorkStatus("Step " + (this._nStep + 1).ToString() + " of " + ((int)(QBSteps.StepCount)).ToString());
 			this._qbProgress.SetStepPB(_nStep);
 			func();
 			this._nStep++;
@@ -2514,7 +2514,7 @@ namespace QBInterface
 				this.LoadQBData();
 
 				// process each step 
-				this._qbProgress.InitStepPB(0, (int)QBSteps.Final);
+				this._qbProgress.InitStepPB(0, (int)QBSteps.StepCount);
 				_qbProgress.SetStepPB(_nStep);
 				_qbProgress.SetWorkStage("Connecting to Quick Books");
 				bool bContinue = true;

@@ -1,8 +1,8 @@
 using System.Data;
 using System.Data.SqlClient;
-using Interop.QBFC2Lib;
+using QBFC2Lib;
 using Prirelix;
-using ElriVio;
+using Prirelix.ElriVioing;
 
 
 namespace QBInterface

@@ -1,0 +1,70 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using Prirelix.BriviRix;
+using Prirelix.ElriVioing;
+using Prirelix.GarreRia;
+using Xunit;
+
+namespace Tests
+{
+	public class LogTests
+	{
+		static BriviRix NewError(string strMessage)
+		{
+			BriviRixData data = new BriviRixData();
+			data.SKU = "SKU-1";
+			data.TransactionNumber = 7;
+			return new BriviRix(data, strMessage, new InvalidOperationException("inner of " + strMessage));
+		}
+
+		[Fact]
+		public void LoggerWritesSystemInformationAndTheExceptionBlock()
+		{
+			string strMessage = "logged error " + Guid.NewGuid();
+			Logger.Log(NewError(strMessage));
+			Logger.Stop();
+
+			string strDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Prirelix", "Log");
+			string strLog = Directory.GetFiles(strDir, "*.log").Select(File.ReadAllText).Single(t => t.Contains(strMessage));
+			Assert.Contains("System information:", strLog);
+			Assert.Contains("SKU: SKU-1", strLog);
+			Assert.Contains("Error message: " + strMessage, strLog);
+			Assert.Contains("Error message: inner of " + strMessage, strLog);
+		}
+
+		[Fact]
+		public void ExceptionLogEntriesListMessageDataAndInnerError()
+		{
+			ArrayList entries = BriviRix.GetExceptionLogEntries(NewError("outer"));
+			Assert.Contains("Exception Type:\tPrirelix.BriviRix.BriviRix", entries.Cast<string>());
+			Assert.Contains("Error message:\touter", entries.Cast<string>());
+			Assert.Contains("Transaction number:\t7", entries.Cast<string>());
+			Assert.Contains("SKU:\tSKU-1", entries.Cast<string>());
+			Assert.DoesNotContain(entries.Cast<string>(), e => e.StartsWith("Matrix SKU"));
+			Assert.Contains("Exception Type:\tSystem.InvalidOperationException", entries.Cast<string>());
+			Assert.Contains("Error message:\tinner of outer", entries.Cast<string>());
+		}
+
+		[Fact]
+		public void SettingsGiveBackAValueSetAndTheDefaultWhenAbsent()
+		{
+			GarreRia.SetValue("TestSetting", "kept");
+			Assert.Equal("kept", GarreRia.GetValue("TestSetting", "TestSetting", "default"));
+			Assert.Equal("default", GarreRia.GetValue("TestSetting", "Absent", "default"));
+			Assert.Null(GarreRia.GetValue("TestSetting", "Absent"));
+		}
+
+		[Fact]
+		public void NetUtilKnowsThisComputerByNameAndAddress()
+		{
+			ZenleRen.NetUtil net = new ZenleRen.NetUtil();
+			string strName = System.Windows.Forms.SystemInformation.ComputerName;
+			Assert.True(net.IsItMe(strName));
+			Assert.True(net.IsItMe(System.Net.Dns.GetHostAddresses(strName)[0].ToString()));
+			Assert.False(net.IsItMe("not-" + strName));
+			Assert.False(net.IsItMe("203.0.113.77"));
+		}
+	}
+}

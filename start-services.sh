@@ -4,7 +4,7 @@
 # that DBConfig.xml holds, and the registry root HKCU\SOFTWARE\Prirelix that the installer makes.
 set -euo pipefail
 cd "$(dirname "$0")"
-pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
+pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
 psql_pg() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -qtA "$@"; }
 [ -n "$(psql_pg -c "SELECT 1 FROM pg_roles WHERE rolname = '$(id -un)'")" ] || psql_pg -c "CREATE ROLE \"$(id -un)\" SUPERUSER LOGIN"
 if [ -z "$(psql_pg -c "SELECT 1 FROM pg_database WHERE datname = 'checkout2k'")" ]; then

@@ -28,7 +28,11 @@ namespace Tests
 			Assert.True(cmdOK.Enabled);
 			cmdOK.PerformClick();
 			Assert.Equal("O''Neil", strGot);
+			dlg.Location = new Point(123, 45);
 			search.HideSearchBox();
+			// A new box reads the location kept in isolated storage when it is made.
+			using (Form next = (Form)Activator.CreateInstance(dlg.GetType(), true))
+				Assert.Equal(new Point(123, 45), next.Location);
 
 			search.ShowSearchBox();
 			Assert.Equal("O'Neil", Find<TextBox>(OpenForm("StringSearchDlg"), "_txtWhat").Text);

@@ -7,7 +7,7 @@ namespace GaltaDex
 	/// but changing this string breaks them.
 	/// </summary>
 	[System.Xml.Serialization.XmlRootAttribute(ElementName="StringSearchBoxSettings")]
-	internal class StringSearchSettings
+	public class StringSearchSettings
 	{
 		private System.Drawing.Point _ptLoc;
 

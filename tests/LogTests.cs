@@ -20,13 +20,23 @@ namespace Tests
 		}
 
 		[Fact]
-		public void LoggerWritesSystemInformationAndTheExceptionBlock()
+		public void LoggerWritesSystemInformationAndTheExceptionBlockAndPurgesOldFiles()
 		{
+			// Made before the logger starts; it keeps files of the last 5 days when DaysToKeep is not set.
+			string strDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Prirelix", "Log");
+			Directory.CreateDirectory(strDir);
+			string strOld = Path.Combine(strDir, "old.log"), strRecent = Path.Combine(strDir, "recent.log");
+			File.WriteAllText(strOld, "");
+			File.WriteAllText(strRecent, "");
+			File.SetLastWriteTime(strOld, DateTime.Now.AddDays(-6));
+			File.SetLastWriteTime(strRecent, DateTime.Now.AddDays(-4));
+
 			string strMessage = "logged error " + Guid.NewGuid();
 			Logger.Log(NewError(strMessage));
 			Logger.Stop();
 
-			string strDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Prirelix", "Log");
+			Assert.False(File.Exists(strOld));
+			Assert.True(File.Exists(strRecent));
 			string strLog = Directory.GetFiles(strDir, "*.log").Select(File.ReadAllText).Single(t => t.Contains(strMessage));
 			Assert.Contains("System information:", strLog);
 			Assert.Contains("SKU: SKU-1", strLog);

@@ -339,7 +339,7 @@ class Session(TcpClient client, Options options)
         byte type = b[p++];
         switch (type)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24:
+            case 0x26: case 0x68: case 0x6D: case 0x6F:
             {
                 p++;
                 int len = b[p++];
@@ -351,8 +351,6 @@ class Session(TcpClient client, Options options)
                     case 0x26: return len == 1 ? v[0] : len == 2 ? BitConverter.ToInt16(v) : len == 4 ? BitConverter.ToInt32(v) : BitConverter.ToInt64(v);
                     case 0x68: return v[0] != 0;
                     case 0x6D: return len == 4 ? BitConverter.ToSingle(v) : BitConverter.ToDouble(v);
-                    case 0x6E: return len == 4 ? BitConverter.ToInt32(v) / 10000m : (((long)BitConverter.ToInt32(v) << 32) | BitConverter.ToUInt32(v, 4)) / 10000m;
-                    case 0x24: return new Guid(v);
                     default:
                         return len == 4
                             ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(v)).AddMinutes(BitConverter.ToUInt16(v, 2))
@@ -387,11 +385,10 @@ class Session(TcpClient client, Options options)
                 for (int i = scale; i < 7; i++) units *= 10;
                 return new DateTime(BitConverter.ToInt32(date) * TimeSpan.TicksPerDay + (type == 0x2A ? units : 0));
             }
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
+            case 0xE7: case 0xEF: case 0xA7: case 0xAF:
             {
                 int max = BitConverter.ToUInt16(b, p);
-                p += 2;
-                if (type != 0xA5 && type != 0xAD) p += 5;
+                p += 2 + 5;
                 byte[] v;
                 if (max == 0xFFFF)
                 {
@@ -411,17 +408,7 @@ class Session(TcpClient client, Options options)
                     v = b[p..(p + len)];
                     p += len;
                 }
-                return type == 0xA5 || type == 0xAD ? v : type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(v) : Encoding.Latin1.GetString(v);
-            }
-            case 0x63: case 0x23:
-            {
-                p += 4 + 5;
-                int len = BitConverter.ToInt32(b, p);
-                p += 4;
-                if (len < 0) return DBNull.Value;
-                string s = type == 0x63 ? Encoding.Unicode.GetString(b, p, len) : Encoding.Latin1.GetString(b, p, len);
-                p += len;
-                return s;
+                return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(v) : Encoding.Latin1.GetString(v);
             }
             default:
                 throw new NotSupportedException("Unsupported parameter type 0x" + type.ToString("X2"));

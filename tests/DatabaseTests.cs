@@ -14,6 +14,11 @@ namespace Tests
 {
 	public class DatabaseTests
 	{
+		static string WrongPassword(string strConfig)
+		{
+			return System.Text.RegularExpressions.Regex.Replace(strConfig, "SAPassword=\"[^\"]*\"", "SAPassword=\"wrong\"");
+		}
+
 		[Fact]
 		public void ConnectionOpensOnTheConfiguredServerAndDisconnectClosesIt()
 		{
@@ -41,11 +46,13 @@ namespace Tests
 				Assert.Equal("Cannot obtain database configuration", ex.InnerException.Message);
 			});
 
-			WithDBConfig(c => System.Text.RegularExpressions.Regex.Replace(c, "SAPassword=\"[^\"]*\"", "SAPassword=\"wrong\""), () =>
+			WithDBConfig(WrongPassword, () =>
 			{
 				BriviRix ex = Assert.Throws<BriviRix>(() => VelveVioion.Connection);
 				Assert.Equal("Cannot open database connection", ex.Message);
 				Assert.Contains("Login failed for user 'sa'", ex.InnerException.Message);
+				// The connection that failed to open is not kept: the next call tries again.
+				Assert.Throws<BriviRix>(() => VelveVioion.Connection);
 			});
 		}
 
@@ -110,6 +117,8 @@ namespace Tests
 			}
 
 			SupplierItemMatrix matrix = new SupplierItemMatrix();
+			// A load that failed while the server refused the login is tried again later.
+			WithDBConfig(WrongPassword, () => Assert.Throws<BriviRix>(() => matrix.LookupMinimumQty(9001, "WIDGET", "")));
 			Assert.Equal(10, matrix.LookupMinimumQty(9001, "WIDGET", ""));
 			Assert.Equal("B", matrix.LookupPartNoByQty(9001, "WIDGET", "", 50));
 			Assert.Equal("", matrix.LookupPartNoByQty(9001, "WIDGET", "", 20));

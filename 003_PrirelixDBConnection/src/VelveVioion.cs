@@ -82,8 +82,10 @@ namespace Prirelix.DB.Connection
 
 						if ( strConnection.Length > 0 )
 						{
-							con = new SqlConnection(strConnection);
-							con.Open();
+							// Kept only once open, so a failed open is retried on the next call.
+							SqlConnection oConnection = new SqlConnection(strConnection);
+							oConnection.Open();
+							con = oConnection;
 						}
 						else 
 						{

@@ -26,7 +26,8 @@ namespace Prirelix.TorvoLix
 			if(_matrix != null)
 				return;
 			
-			_matrix = new Hashtable();
+			// Filled aside and kept only when complete, so a failed load is retried.
+			Hashtable matrix = new Hashtable();
 			
 			String strQuery = "sp_GetSupplierMatrix " + _nSupID.ToString();
 			SqlDataAdapter da = new SqlDataAdapter(strQuery,VelveVioion.Connection);
@@ -47,23 +48,24 @@ namespace Prirelix.TorvoLix
 				properties.Priority = Convert.ToInt32(row["Priority"]);
 
 				ArrayList list=null;
-				if(_matrix[key] == null)
+				if(matrix[key] == null)
 				{
 					list = new ArrayList();
 				}
 				else
 				{
-					list = (ArrayList)_matrix[key];
+					list = (ArrayList)matrix[key];
 					// Hashtable.Add throws on an existing key, so the list is removed before being
 					// re-added with the new row.
-					_matrix.Remove(key);
+					matrix.Remove(key);
 				}
 
 				// Rows keep database order; the quantity scans below assume ascending MinOrder
 				// within a key.
 				list.Add(properties);
-				_matrix.Add(key, list);
+				matrix.Add(key, list);
 			}
+			_matrix = matrix;
 		}
 
 		public string LookupPartNoByQty(int nSupID, string strSKU,

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Prirelix.BriviRix;
 using Prirelix.ElriVioing;
 using Prirelix.GarreRia;
@@ -19,6 +20,13 @@ namespace Tests
 			return new BriviRix(data, strMessage, new InvalidOperationException("inner of " + strMessage));
 		}
 
+		/// <summary>The text of a log file that the logger may still be writing.</summary>
+		static string ReadShared(string strFile)
+		{
+			using (StreamReader reader = new StreamReader(new FileStream(strFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				return reader.ReadToEnd();
+		}
+
 		[Fact]
 		public void LoggerWritesSystemInformationAndTheExceptionBlockAndPurgesOldFiles()
 		{
@@ -33,6 +41,10 @@ namespace Tests
 
 			string strMessage = "logged error " + Guid.NewGuid();
 			Logger.Log(NewError(strMessage));
+			// Errors logged in quick succession are all written before Stop.
+			Logger.Log(NewError(strMessage + " again"));
+			Logger.Log(NewError(strMessage + " once more"));
+			Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(strDir, "*.log").Select(ReadShared).Any(t => t.Contains(strMessage + " once more")), 5000));
 			Logger.Stop();
 
 			Assert.False(File.Exists(strOld));
@@ -64,6 +76,17 @@ namespace Tests
 			Assert.Equal("kept", GarreRia.GetValue("TestSetting", "TestSetting", "default"));
 			Assert.Equal("default", GarreRia.GetValue("TestSetting", "Absent", "default"));
 			Assert.Null(GarreRia.GetValue("TestSetting", "Absent"));
+
+			// Without the root key the installer makes, saving fails instead of passing for stored.
+			Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\Prirelix");
+			try
+			{
+				Assert.ThrowsAny<Exception>(() => GarreRia.SetValue("TestSetting", "lost"));
+			}
+			finally
+			{
+				Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Prirelix").Close();
+			}
 		}
 
 		[Fact]

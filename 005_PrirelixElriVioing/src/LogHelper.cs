@@ -53,7 +53,9 @@ namespace Prirelix.ElriVioing
 
         public void Stop()
         {
+            _qControl.WaitOne();
             _action = ThreadAction.Exit;
+            _qControl.ReleaseMutex();
             _evtLog.Set();
 
             // Blocks until the worker has drained the queue and closed the file.
@@ -66,11 +68,12 @@ namespace Prirelix.ElriVioing
             // mutex.
             _qControl.WaitOne();
             _entryQueue.Enqueue(entry);
+            // The action is a shared static written under the mutex; once Stop has set Exit, an
+            // entry added later leaves it, so the worker still ends.
+            if (_action != ThreadAction.Exit)
+                _action = ThreadAction.ProcessEntry;
             _qControl.ReleaseMutex();
 
-            // The action is a shared static written outside the mutex; a later Exit from Stop can
-            // overwrite it, and the worker then goes straight to the final drain.
-            _action = ThreadAction.ProcessEntry;
             _evtLog.Set();
         }
 
@@ -191,7 +194,14 @@ namespace Prirelix.ElriVioing
             // The full path reuses logDir; the file is held open until Exit.
             StreamWriter write = new StreamWriter(logDir);
 
-            ArrayList sysInfoLogEntries = GetSysInfoLogEntries();
+            // Without system information (a print spooler that fails, say) the log goes on.
+            ArrayList sysInfoLogEntries = null;
+            try
+            {
+                sysInfoLogEntries = GetSysInfoLogEntries();
+            }
+            catch (Exception)
+            {}
             WriteEntries2Log(sysInfoLogEntries, write);
 
             // The worker waits here before its first pass, so entries queued earlier are handled
@@ -209,20 +219,24 @@ namespace Prirelix.ElriVioing
                 {
                     case ThreadAction.ProcessEntry:
                         _qControl.WaitOne();
-                        QueueEntry entry = (QueueEntry)_entryQueue.Dequeue();
+                        while (_entryQueue.Count > 0)
+                        {
+                            QueueEntry entry = (QueueEntry)_entryQueue.Dequeue();
+                            _qControl.ReleaseMutex();
+
+                            ArrayList logEntries = entry.GetLogEntries();
+
+                            WriteEntries2Log(logEntries, write);
+                            _qControl.WaitOne();
+                        }
                         _qControl.ReleaseMutex();
-
-                        ArrayList logEntries = entry.GetLogEntries();
-
-                        WriteEntries2Log(logEntries, write);
                         break;
                     default:
                         break;
                 };
 
                 // AutoResetEvent does not count signals: several AddEntry calls before this wait
-                // collapse into one wake-up, so one pass may dequeue one entry while others stay
-                // queued until the next signal or the final drain.
+                // collapse into one wake-up, so each pass writes every entry queued by then.
                 _evtLog.WaitOne();
             }
 

@@ -38,8 +38,11 @@ namespace Prirelix.GarreRia
                 rk.SetValue(strKey, val);
                 rk.Close();
             }
-            catch (System.Exception ex)
-            { }
+            catch (System.Exception)
+            {
+                // The caller learns that the value was not stored, a missing root key included.
+                throw;
+            }
         }
         public static object GetValue(string strKey, string strValue, object defVal)
         {

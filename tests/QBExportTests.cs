@@ -123,7 +123,7 @@ namespace Tests
 				new object[] { 103, 1, "LAPayment", 6, 1, 0m, 0m, 40m, 0m, 0m, 102, "" },
 				new object[] { 104, 1, "LAPickup", 1, 1, 0m, 0m, 37m, 0m, 107m, 102, "" },
 				new object[] { 105, 1, "LACancel", 7, null, 50m, 0m, 20m, 0m, 0m, 99, "" },
-				new object[] { 106, 1, "Return", 4, null, -53.5m, 0m, 0m, 0m, 0m, 0, "" },
+				new object[] { 106, 1, "Return", 4, null, -53.5m, -10m, 0m, 0m, 0m, 0, "" },
 				new object[] { 107, 1, "Exchange", 12, null, 10.7m, 0m, 0m, 0m, 0m, 0, "" },
 				new object[] { 108, 1, "SCPayment", 8, 1, 0m, 0m, 0m, 40m, 0m, 0, "" },
 				new object[] { 109, 1, "SCAdjustment", 9, 1, 0m, 0m, 0m, 0m, 5m, 0, "Goodwill" },
@@ -135,7 +135,7 @@ namespace Tests
 			{
 				new object[] { 101, 2, 50m }, new object[] { 101, 1, 77m }, new object[] { 102, 2, 10m }, new object[] { 102, 1, 20m },
 				new object[] { 103, 1, 40m }, new object[] { 104, 1, 37m }, new object[] { 105, 1, -20m }, new object[] { 106, 2, -20m },
-				new object[] { 106, 1, -33.5m }, new object[] { 107, 1, 10.7m }, new object[] { 108, 2, 15m }, new object[] { 108, 1, 25m },
+				new object[] { 106, 1, -43.5m }, new object[] { 107, 1, 10.7m }, new object[] { 108, 2, 15m }, new object[] { 108, 1, 25m },
 			});
 			StartQuickBooks();
 			List<string> prompts = new List<string>(), statuses = new List<string>();

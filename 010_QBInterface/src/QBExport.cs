@@ -538,13 +538,13 @@ namespace QBInterface
 			msgSetA.Attributes.OnError = ENRqOnError.roeContinue;
 			foreach(XmlNode xNA in xNStc)
 			{
-				ISalesTaxCodeAdd stcA = msgSetA.AppendSalesTaxCodeAddRq();
 				string strName = xNA["Name"].InnerText;
 				string strDesc = xNA["Description"].InnerText;
 				bool bTaxable = Convert.ToBoolean(xNA["Taxable"].InnerText);
 
 				if(!IsSalesTaxCodeFound(strName))
 				{
+					ISalesTaxCodeAdd stcA = msgSetA.AppendSalesTaxCodeAddRq();
 					stcA.Name.SetValue(strName);
 					stcA.Desc.SetValue(strDesc);
 					stcA.IsActive.SetValue(true);
@@ -1880,7 +1880,7 @@ namespace QBInterface
 					SetEntityRef(jrnlLDebit.EntityRef, strCustListID);
 				}
 			}
-			if(dGVTotal > 0)
+			if(dGVTotal != 0)
 			{
 				strNote = "#" + nTransNumber + " - Gift Voucher Return";
 				jrnlLDebit = jrnlAdd.ORJournalLineList.Append().JournalDebitLine;
@@ -2642,7 +2642,8 @@ namespace QBInterface
 			finally
 			{
 				// EndSession and CloseConnection are attempted separately, so a failure in the
-				// first still lets the connection close. _qbSession is always reset to null.
+				// first still lets the connection close. _qbSession is always reset to null, and
+				// the progress form is closed however the export ended.
 				if(this._qbSession != null)
 				{
 					try
@@ -2661,9 +2662,8 @@ namespace QBInterface
 					}
 				}
 				this._qbSession = null;
+				this._qbProgress.Close();
 			}
-
-			this._qbProgress.Close();
 		}
 		#endregion
 

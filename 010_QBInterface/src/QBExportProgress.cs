@@ -190,7 +190,7 @@ namespace QBInterface
             }
 
             int nTimeSlice = nTemp - _nStartingPoint;
-            double dblCoef = nTimeSlice / nStep;
+            double dblCoef = (double)nTimeSlice / nStep;
             int nMSec = (int)System.Math.Round(nLeft * dblCoef / (double)1000.0); // seconds
             TimeSpan ts = TimeSpan.FromSeconds(nMSec);
 

@@ -77,10 +77,12 @@ namespace DBTools
 
         public string Explore()
         {
-            SQLServerExplorerDlg dlg = new SQLServerExplorerDlg();
-            // The dialog is modal; Path is read whether the user confirmed or cancelled.
-            dlg.ShowDialog();
-            return dlg.Path;
+            using (SQLServerExplorerDlg dlg = new SQLServerExplorerDlg())
+            {
+                // The dialog is modal; Path is read whether the user confirmed or cancelled.
+                dlg.ShowDialog();
+                return dlg.Path;
+            }
         }
     }
 }

@@ -212,7 +212,7 @@ namespace DBTools
 			}
 			
 			// Example: folder "C:\Data" and text "x.bak" give "C:\Data\x.bak".
-			return System.IO.Path.Combine(GetNodePath (tn), _txtFile.Text) ;
+			return System.IO.Path.Combine(GetNodePath (tn), _txtFile.Text.Trim ()) ;
 		}
 		
 		private void SetResult ()

@@ -7,7 +7,7 @@ namespace GaltaDex
 	/// but changing this string breaks them.
 	/// </summary>
 	[System.Xml.Serialization.XmlRootAttribute(ElementName="FieldSearchBoxSettings")]
-	internal class FieldSearchSettings
+	public class FieldSearchSettings
 	{
 		private System.Drawing.Point _ptLoc;
 

@@ -186,7 +186,7 @@ namespace GaltaDex
 
     private void FireOKPressed()
     {
-      if( _txtWhat.Text.Length == 0 )
+      if( _txtWhat.Text.Trim().Length == 0 )
       {
         return;
       }
@@ -231,8 +231,14 @@ namespace GaltaDex
 																																						 FileAccess.Read, 
 																																						 isoFile );
 				XmlSerializer xmlFormat   = StringSearchSettings.GetXmlSerializer();
-				_settings                 = (StringSearchSettings)xmlFormat.Deserialize(isoStream);
-				isoStream.Close();
+				try
+				{
+					_settings               = (StringSearchSettings)xmlFormat.Deserialize(isoStream);
+				}
+				finally
+				{
+					isoStream.Close();
+				}
 				if( _settings != null )
 				{
           this.Location = _settings.Location;
@@ -260,8 +266,14 @@ namespace GaltaDex
 																																						 FileAccess.Write, 
 																																						 isoFile );
 				XmlSerializer xmlFormat = StringSearchSettings.GetXmlSerializer();
-				xmlFormat.Serialize(isoStream, _settings);
-				isoStream.Close();
+				try
+				{
+					xmlFormat.Serialize(isoStream, _settings);
+				}
+				finally
+				{
+					isoStream.Close();
+				}
 			}
 			catch( System.Exception err )
 			{

@@ -14,7 +14,7 @@ fi
 
 csharp -e 'Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Prirelix");' >/dev/null
 
-password=$(sed -n 's/.*SAPassword="\([^"]*\)".*/\1/p' 011_DBConfigDll/DBConfig.xml)
+password=$(sed -n 's/.*SAPassword="\([^"]*\)".*/\1/p' DBConfigDll/DBConfig.xml)
 if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
     dotnet build -v q -nologo stubs/SqlServer/SqlServer.csproj >/dev/null
     nohup dotnet stubs/SqlServer/bin/Debug/SqlServer.dll --sa-password "$password" > /tmp/sqlserver-standin.log 2>&1 &

@@ -189,10 +189,10 @@ namespace Prirelix.ElriVioing
             // Millisecond precision keeps each start in its own file.
             string fileName = processName + " " + date + " " + time + ".log";
 
-            logDir = Path.Combine(logDir, fileName);
+            string logFile = Path.Combine(logDir, fileName);
 
-            // The full path reuses logDir; the file is held open until Exit.
-            StreamWriter write = new StreamWriter(logDir);
+            // The file is held open until Exit.
+            StreamWriter write = new StreamWriter(logFile);
 
             // Without system information (a print spooler that fails, say) the log goes on.
             ArrayList sysInfoLogEntries = null;

@@ -313,16 +313,16 @@ namespace QBInterface
             }
         }
 
-        private string _strFuntion = "";
+        private string _strFunction = "";
         public string Function
         {
             get
             {
-                return _strFuntion;
+                return _strFunction;
             }
             set
             {
-                _strFuntion = value;
+                _strFunction = value;
             }
         }
         
@@ -405,8 +405,8 @@ namespace QBInterface
             // The stylesheet href is the absolute path of Templates\QBError.xslt beside the
             // running assembly, so the saved report only renders with styling on a machine where
             // that folder exists at the same place.
-            strPathDir = Path.Combine(strPathDir, "Templates\\QBError.xslt");
-            string strStyle = "type=\"text/xsl\" href=\"" + strPathDir + "\"";
+            string strXslPath = Path.Combine(strPathDir, "Templates\\QBError.xslt");
+            string strStyle = "type=\"text/xsl\" href=\"" + strXslPath + "\"";
             pioNode = doc.CreateProcessingInstruction("xml-stylesheet", strStyle);
             doc.AppendChild(pioNode);
             // Create root element

@@ -140,7 +140,7 @@ namespace QBInterface
 		/// Runs a statement that the callers build themselves, so any value inside it must already
 		/// have its quotes doubled.
 		/// </summary>
-		private void UpdateQBEport(string strSql)
+		private void UpdateQBExport(string strSql)
 		{
 			SqlCommand cmd = new SqlCommand();
 			cmd.Connection = VelveVioion.Connection;
@@ -345,17 +345,17 @@ namespace QBInterface
 		}
 		#endregion
 
-		#region General Transaction Delegat List Processor
-		private delegate void ProcessSigleAbstractTransaction(DataRow[] rTrans);
+		#region General Transaction Delegate List Processor
+		private delegate void ProcessSingleAbstractTransaction(DataRow[] rTrans);
 		/// <summary>
 		/// The id procedure lists each transaction once, and the data procedure returns every
 		/// tender row for all of them. Rows are grouped by TransactionNumber and handed over one
 		/// transaction at a time. When there are no ids the data query is skipped and the progress
 		/// bar is left untouched.
 		/// </summary>
-		private void ProcessAbstractTransactions(string strGetIDsProc, string strGetDataProc, ProcessSigleAbstractTransaction func)
+		private void ProcessAbstractTransactions(string strGetIDsProc, string strGetDataProc, ProcessSingleAbstractTransaction func)
 		{
-			// get the trnsaction ID list
+			// get the transaction ID list
 			DataSet dsIDs = new DataSet();
 			SqlDataAdapter ad = new SqlDataAdapter(strGetIDsProc, VelveVioion.Connection);
 			ad.Fill(dsIDs);
@@ -370,7 +370,7 @@ namespace QBInterface
 			DataTable dtLA = dsLA.Tables[0];
 
 			// init progress 
-			_qbProgress.InitProressPB(0, dsIDs.Tables[0].Rows.Count);
+			_qbProgress.InitProgressPB(0, dsIDs.Tables[0].Rows.Count);
 
 			// process sales transactions one transaction at a time
 			int nStep = 0;
@@ -446,7 +446,7 @@ namespace QBInterface
 		{
 			XmlNodeList xNAccounts = this._qbDoc.SelectNodes("/PrirelixQB/Accounts/Account");
 			// init progress 
-			this._qbProgress.InitProressPB(0, xNAccounts.Count);
+			this._qbProgress.InitProgressPB(0, xNAccounts.Count);
 
 			// process accounts one by one
 			int	nStep = 0;
@@ -528,7 +528,7 @@ namespace QBInterface
 		{
 			XmlNodeList xNStc = this._qbDoc.SelectNodes("/PrirelixQB/SalesTaxCodes/SalesTaxCode");
 			// init progress 
-			this._qbProgress.InitProressPB(0, xNStc.Count);
+			this._qbProgress.InitProgressPB(0, xNStc.Count);
 
 			// process sales tax codes one by one
 			int	nStep = 0;
@@ -606,7 +606,7 @@ namespace QBInterface
 				ad.Fill(ds);
 
 				// init progress 
-				this._qbProgress.InitProressPB(0, ds.Tables[0].Rows.Count);
+				this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count);
 
 				// process tax definitions one by one
 				int	nStep = 0;
@@ -781,7 +781,7 @@ namespace QBInterface
 				ad.Fill(ds);
 
 				// init progress 
-				this._qbProgress.InitProressPB(0, ds.Tables[0].Rows.Count);
+				this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count);
 
 				// process vendors one by one
 				int	nStep = 0;
@@ -809,7 +809,7 @@ namespace QBInterface
 					{
 						// Update Prirelix Vendor QBListID
 						strSql = "sp_QBUpdateSuppliers " + nSupID.ToString() + ", '" + strListID.Replace("'", "''") + "'";
-						UpdateQBEport(strSql);
+						UpdateQBExport(strSql);
 					}
 					_qbProgress.SetProgressPB(++nStep);
 				}
@@ -865,8 +865,8 @@ namespace QBInterface
 			{
 				IMsgSetRequest msgSetA = this._qbSession.CreateMsgSetRequest(1, 1);
 				msgSetA.Attributes.OnError = ENRqOnError.roeContinue;
-				ICustomerQuery vendQA = msgSetA.AppendCustomerQueryRq();
-				vendQA.ORCustomerListQuery.ListIDList.Add(strListID);
+				ICustomerQuery custQ = msgSetA.AppendCustomerQueryRq();
+				custQ.ORCustomerListQuery.ListIDList.Add(strListID);
 				IMsgSetResponse msgResponse = this._qbSession.DoRequests(msgSetA);
 				if(msgResponse != null)
 				{
@@ -992,7 +992,7 @@ namespace QBInterface
 			// Tax-exempt customers get the Non sales tax code and the rest get Tax.
 			cstA.SalesTaxCodeRef.FullName.SetValue((bool)rCustomer["TaxExempt"] ? "Non" : "Tax");
 
-			// add the cusotmers
+			// add the customers
 			IMsgSetResponse msgResponse = this._qbSession.DoRequests(msgSetA);
 			if(msgResponse != null)
 			{
@@ -1021,7 +1021,7 @@ namespace QBInterface
 				ad.Fill(ds);
 
 				// init progress 
-				this._qbProgress.InitProressPB(0, ds.Tables[0].Rows.Count + 1);
+				this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count + 1);
 
 				// process customers one by one
 				foreach(DataRow row in ds.Tables[0].Rows)
@@ -1043,7 +1043,7 @@ namespace QBInterface
 					{
 						// Update Prirelix Customer QBListID
 						strSql = "sp_QBUpdateCustomer " + nID.ToString() + ", '" + strListID.Replace("'", "''") + "'";
-						UpdateQBEport(strSql);
+						UpdateQBExport(strSql);
 					}
 					_qbProgress.SetProgressPB(++nStep);
 				}
@@ -1101,8 +1101,8 @@ namespace QBInterface
 			{
 				IMsgSetRequest msgSetA = this._qbSession.CreateMsgSetRequest(1, 1);
 				msgSetA.Attributes.OnError = ENRqOnError.roeContinue;
-				IItemInventoryQuery vendQ = msgSetA.AppendItemInventoryQueryRq();
-				vendQ.ORListQuery.ListIDList.Add(strListID);
+				IItemInventoryQuery itmQ = msgSetA.AppendItemInventoryQueryRq();
+				itmQ.ORListQuery.ListIDList.Add(strListID);
 				IMsgSetResponse msgResponse = this._qbSession.DoRequests(msgSetA);
 				if(msgResponse != null)
 				{
@@ -1209,10 +1209,10 @@ namespace QBInterface
 			this._errData =  errD;
 
 			IMsgSetResponse msgResponse = this._qbSession.DoRequests(msgSetA);
-			IQBBase rostItm = null;
-			if(ParseResponseWithID(msgResponse, "AddItem", out rostItm))
+			IQBBase qbBase = null;
+			if(ParseResponseWithID(msgResponse, "AddItem", out qbBase))
 			{
-				IItemInventoryRet itmRet = (IItemInventoryRet)rostItm;
+				IItemInventoryRet itmRet = (IItemInventoryRet)qbBase;
 				strRetVal = itmRet.ListID.GetValue();
 			}
 			return strRetVal;
@@ -1231,7 +1231,7 @@ namespace QBInterface
 				ad.Fill(ds);
 
 				// init progress 
-				this._qbProgress.InitProressPB(0, ds.Tables[0].Rows.Count);
+				this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count);
 			
 				// process the item list one by one
 				int	nStep = 0;
@@ -1260,7 +1260,7 @@ namespace QBInterface
 						strSKU = strSKU.Replace("'", "''");
 						strMatrixSKU = strMatrixSKU.Replace("'", "''");
 						strSql = "sp_QBUpdateItem '" + strSKU + "', '" + strMatrixSKU + "', '" + strListID + "'";
-						UpdateQBEport(strSql);
+						UpdateQBExport(strSql);
 					}
 					_qbProgress.SetProgressPB(++nStep);
 				}
@@ -1287,7 +1287,7 @@ namespace QBInterface
 				ad.Fill(ds);
 
 				// init progress 
-				this._qbProgress.InitProressPB(0, ds.Tables[0].Rows.Count);
+				this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count);
 			
 				// process payout list one by one
 				int	nStep = 0;
@@ -1313,17 +1313,17 @@ namespace QBInterface
 					double dTotal = Math.Abs((double)Convert.ToDouble(row["Total"]));
 
 					jeA.TxnDate.SetValue((DateTime)row["Time"]);
-					IORJournalLine jrnlL = jeA.ORJournalLineList.Append();
-					jrnlL.JournalDebitLine.AccountRef.FullName.SetValue(strAccDebit);
-					jrnlL.JournalDebitLine.Amount.SetValue(dTotal);
-					jrnlL.JournalDebitLine.Memo.SetValue(strNote);
-					SetEntityRef(jrnlL.JournalDebitLine.EntityRef, strCustListID);
-
 					IORJournalLine jrnlLDebit = jeA.ORJournalLineList.Append();
-					jrnlLDebit.JournalCreditLine.AccountRef.FullName.SetValue(strAccCredit);
-					jrnlLDebit.JournalCreditLine.Amount.SetValue(dTotal);
-					jrnlLDebit.JournalCreditLine.Memo.SetValue(strNote);
-					SetEntityRef(jrnlLDebit.JournalCreditLine.EntityRef, strCustListID);
+					jrnlLDebit.JournalDebitLine.AccountRef.FullName.SetValue(strAccDebit);
+					jrnlLDebit.JournalDebitLine.Amount.SetValue(dTotal);
+					jrnlLDebit.JournalDebitLine.Memo.SetValue(strNote);
+					SetEntityRef(jrnlLDebit.JournalDebitLine.EntityRef, strCustListID);
+
+					IORJournalLine jrnlLCredit = jeA.ORJournalLineList.Append();
+					jrnlLCredit.JournalCreditLine.AccountRef.FullName.SetValue(strAccCredit);
+					jrnlLCredit.JournalCreditLine.Amount.SetValue(dTotal);
+					jrnlLCredit.JournalCreditLine.Memo.SetValue(strNote);
+					SetEntityRef(jrnlLCredit.JournalCreditLine.EntityRef, strCustListID);
 
 					IMsgSetResponse msgResponse = this._qbSession.DoRequests(msgSetA);
 
@@ -1331,7 +1331,7 @@ namespace QBInterface
 					if(ParseResponse(msgResponse, "ProcessPayouts"))
 					{
 						strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-						UpdateQBEport(strSql);
+						UpdateQBExport(strSql);
 					}
 
 					// The same request set is reused, so it has to be cleared before the next
@@ -1677,7 +1677,7 @@ namespace QBInterface
 				if(ParseResponse(msgResponse, "ProcessSingleTransaction"))
 				{
 					string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-					UpdateQBEport(strSql);
+					UpdateQBExport(strSql);
 				}
 			}
 			catch(Exception)
@@ -1688,7 +1688,7 @@ namespace QBInterface
 
 		private void ProcessSales()
 		{
-			ProcessAbstractTransactions("sp_QBGetSalesTransIDs " + this._nStoreID.ToString(), "sp_QBGetSales " + this._nStoreID.ToString() , new ProcessSigleAbstractTransaction(ProcessSingleTransaction));
+			ProcessAbstractTransactions("sp_QBGetSalesTransIDs " + this._nStoreID.ToString(), "sp_QBGetSales " + this._nStoreID.ToString() , new ProcessSingleAbstractTransaction(ProcessSingleTransaction));
 		}
 		#endregion
 	
@@ -1746,14 +1746,14 @@ namespace QBInterface
 			if(ParseResponse(msgResponse, "ProcessSingleSCPayment"))
 			{
 				string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-				UpdateQBEport(strSql);
+				UpdateQBExport(strSql);
 			}
 			msgSetA.ClearRequests();
 		}
 
 		private void ProcessSCPayments()
 		{
-			ProcessAbstractTransactions("sp_QBGetStoreCreditPaymentsTransIDs " + this._nStoreID.ToString(), "sp_QBGetStoreCreditPayments " + this._nStoreID.ToString() , new ProcessSigleAbstractTransaction(ProcessSingleSCPayment));
+			ProcessAbstractTransactions("sp_QBGetStoreCreditPaymentsTransIDs " + this._nStoreID.ToString(), "sp_QBGetStoreCreditPayments " + this._nStoreID.ToString() , new ProcessSingleAbstractTransaction(ProcessSingleSCPayment));
 		}
 		#endregion
 
@@ -1795,7 +1795,7 @@ namespace QBInterface
 			if(ParseResponse(msgResponse, "ProcessSingleSCAdjustment"))
 			{
 				string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-				UpdateQBEport(strSql);
+				UpdateQBExport(strSql);
 			}
 			msgSetA.ClearRequests();
 		}
@@ -1809,7 +1809,7 @@ namespace QBInterface
 			ad.Fill(ds);
 			DataTable dtSTBL = ds.Tables[0];
 			// init progress 
-			this._qbProgress.InitProressPB(0, ds.Tables[0].Rows.Count);
+			this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count);
 
 			// process store credit adjustments one at a time
 			int nStep = 0;
@@ -1899,7 +1899,7 @@ namespace QBInterface
 				if(ParseResponse(msgResponse, "ProcessSingleReturn"))
 				{
 					string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-					UpdateQBEport(strSql);
+					UpdateQBExport(strSql);
 				}
 			}
 			catch(Exception )
@@ -1910,7 +1910,7 @@ namespace QBInterface
 
 		private void ProcessReturns()
 		{
-			ProcessAbstractTransactions("sp_QBGetReturnsTransIDs " + this._nStoreID.ToString(), "sp_QBGetReturns " + this._nStoreID.ToString() , new ProcessSigleAbstractTransaction(ProcessSingleReturn));
+			ProcessAbstractTransactions("sp_QBGetReturnsTransIDs " + this._nStoreID.ToString(), "sp_QBGetReturns " + this._nStoreID.ToString() , new ProcessSingleAbstractTransaction(ProcessSingleReturn));
 		}
 		#endregion
 
@@ -1920,7 +1920,7 @@ namespace QBInterface
 		/// A layaway payment credits the layaway payment account, and the tenders debit where the
 		/// money went. The payment may be stored signed, so its absolute value is used.
 		/// </summary>
-		private void ProcessSignleLAPayment(DataRow[] rTrans)
+		private void ProcessSingleLAPayment(DataRow[] rTrans)
 		{
 			if(rTrans.Length == 0)
 			{
@@ -1955,17 +1955,17 @@ namespace QBInterface
 			errD.TransactionNumber = nTransNumber;
 			this._errData =  errD;
 			IMsgSetResponse msgResponse = this._qbSession.DoRequests(msgSetA);
-			if(ParseResponse(msgResponse, "ProcessSignleLAPayment"))
+			if(ParseResponse(msgResponse, "ProcessSingleLAPayment"))
 			{
 				string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-				UpdateQBEport(strSql);
+				UpdateQBExport(strSql);
 			}
 			msgSetA.ClearRequests();
 		}
 
 		private void ProcessLAPayments()
 		{
-			ProcessAbstractTransactions("sp_QBGetLAPaymentsTransIDs " + this._nStoreID.ToString(), "sp_QBGetLAPayments " + this._nStoreID.ToString() , new ProcessSigleAbstractTransaction(ProcessSignleLAPayment));
+			ProcessAbstractTransactions("sp_QBGetLAPaymentsTransIDs " + this._nStoreID.ToString(), "sp_QBGetLAPayments " + this._nStoreID.ToString() , new ProcessSingleAbstractTransaction(ProcessSingleLAPayment));
 		}
 
 		#endregion
@@ -2035,14 +2035,14 @@ namespace QBInterface
 			if(ParseResponse(msgResponse, "ProcessSingleLACancel"))
 			{
 				string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-				UpdateQBEport(strSql);
+				UpdateQBExport(strSql);
 			}
 			msgSetA.ClearRequests();
 		}
 
 		private void ProcessLACancelations()
 		{
-			ProcessAbstractTransactions("sp_QBGetLACancelsTransIDs " + this._nStoreID.ToString(), "sp_QBGetLACancels " + this._nStoreID.ToString() , new ProcessSigleAbstractTransaction(ProcessSingleLACancel));
+			ProcessAbstractTransactions("sp_QBGetLACancelsTransIDs " + this._nStoreID.ToString(), "sp_QBGetLACancels " + this._nStoreID.ToString() , new ProcessSingleAbstractTransaction(ProcessSingleLACancel));
 		}
 		#endregion
 
@@ -2124,13 +2124,13 @@ namespace QBInterface
 			if(ParseResponse(msgResponse, "ProcessSingleLAPickup"))
 			{
 				string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-				UpdateQBEport(strSql);
+				UpdateQBExport(strSql);
 			}
 			msgSetA.ClearRequests();
 		}
 		private void ProcessLAPickups()
 		{
-			ProcessAbstractTransactions("sp_QBGetLAPickupTransIDs " + this._nStoreID.ToString(), "sp_QBGetLAPickup " + this._nStoreID.ToString() , new ProcessSigleAbstractTransaction(ProcessSingleLAPickup));
+			ProcessAbstractTransactions("sp_QBGetLAPickupTransIDs " + this._nStoreID.ToString(), "sp_QBGetLAPickup " + this._nStoreID.ToString() , new ProcessSingleAbstractTransaction(ProcessSingleLAPickup));
 		}
 
 		#endregion
@@ -2242,13 +2242,13 @@ namespace QBInterface
 			if(ParseResponse(msgResponse, "ProcessSingleExchange"))
 			{
 				string strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-				UpdateQBEport(strSql);
+				UpdateQBExport(strSql);
 			}
 			msgSetA.ClearRequests();
 		}
 		private void ProcessExchanges()
 		{
-			ProcessAbstractTransactions("sp_QBGetExchangesTransIDs " + this._nStoreID.ToString(), "sp_QBGetExchanges " + this._nStoreID.ToString() , new ProcessSigleAbstractTransaction(ProcessSingleExchange));
+			ProcessAbstractTransactions("sp_QBGetExchangesTransIDs " + this._nStoreID.ToString(), "sp_QBGetExchanges " + this._nStoreID.ToString() , new ProcessSingleAbstractTransaction(ProcessSingleExchange));
 		}
 		#endregion
 
@@ -2269,7 +2269,7 @@ namespace QBInterface
 			DataTable dtLA = ds.Tables[0];
 
 			// init progress 
-			this._qbProgress.InitProressPB(0, ds.Tables[0].Rows.Count);
+			this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count);
 
 			// process gift voucher expirations one at a time
 			int nStep = 0;
@@ -2306,7 +2306,7 @@ namespace QBInterface
 				if(ParseResponse(msgResponse, "ProcessGVExpirations"))
 				{
 					strSql = "sp_QBTransactionUpdate " + nTransNumber.ToString();
-					UpdateQBEport(strSql);
+					UpdateQBExport(strSql);
 				}
 				msgSetA.ClearRequests();
 				_qbProgress.SetProgressPB(++nStep);
@@ -2343,7 +2343,7 @@ namespace QBInterface
 				ad = new SqlDataAdapter(strSqlF, VelveVioion.Connection);
 				ad.Fill(dsFinal);
 				DataTable dtFinal = dsFinal.Tables[0];
-				_qbProgress.InitProressPB(0, dtFinal.Rows.Count);
+				_qbProgress.InitProgressPB(0, dtFinal.Rows.Count);
 				foreach(DataRow rTrans in dtFinal.Rows)
 				{
 					strSKU = ((string)rTrans["SKU"]).Trim();
@@ -2414,8 +2414,8 @@ namespace QBInterface
 					errD.SKU = (string)rTrans["SKU"];
 					errD.MatrixSKU = (string)rTrans["MatrixSKU"];
 					this._errData =  errD;
-					IQBBase rostItm = null;
-					if(ParseResponseWithID(msgResponse, "ProcessInventoryA", out rostItm))
+					IQBBase qbBase = null;
+					if(ParseResponseWithID(msgResponse, "ProcessInventoryA", out qbBase))
 					{
 						DateTime dtTrans =  (DateTime)rTrans["PostDate"];
 						// The post date is written with milliseconds so that the update procedure
@@ -2425,7 +2425,7 @@ namespace QBInterface
 						// Only a ledger row that QuickBooks accepted is marked, so rejected rows
 						// are sent again on the next run.
 						strSql = "sp_QBUpdateInventoryLedger '" + strPostDate + "', '" + ((string)rTrans["SKU"]).Trim().Replace("'", "''") + "', '" + ((string)rTrans["MatrixSKU"]).Trim().Replace("'", "''") + "'";
-						UpdateQBEport(strSql);
+						UpdateQBExport(strSql);
 					}
 					_qbProgress.SetProgressPB(++nStep);
 				}
@@ -2469,10 +2469,10 @@ namespace QBInterface
 				string strFolder = Path.GetDirectoryName(strPath);
 
 
-				strFolder = Path.Combine(strFolder, "data\\PrirelixQB.xml");
+				string strFile = Path.Combine(strFolder, "data\\PrirelixQB.xml");
 				_qbDoc = new XmlDocument();
 
-				_qbDoc.Load(strFolder);
+				_qbDoc.Load(strFile);
 			}
 			catch(Exception ex)
 			{
@@ -2610,7 +2610,7 @@ namespace QBInterface
 						if(strFile.Length > 0)
 						{
 							_qbProgress.SetWorkStage("");
-							this._qbProgress.ShowYesNowQuestion("Errors have been detected during the Quick Books export. Would you like to view them?");
+							this._qbProgress.ShowYesNoQuestion("Errors have been detected during the Quick Books export. Would you like to view them?");
 							// WaitToAct returns true only when the user acts instead of
 							// cancelling, so here it means the user chose to open the error file.
 							if(this.WaitToAct())

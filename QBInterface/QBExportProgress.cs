@@ -176,9 +176,9 @@ namespace QBInterface
         /// </summary>
         private void DisplayRemainingTime()
         {
-            // Estimate from time since InitProressPB. Example: 10000 ms elapsed, Value 6, Maximum
+            // Estimate from time since InitProgressPB. Example: 10000 ms elapsed, Value 6, Maximum
             // 20 gives 5 steps done, 15 left, 2000 ms per step, so 30 seconds shown.
-            int nTemp = System.Environment.TickCount;
+            int nNow = System.Environment.TickCount;
             int nEndPoint = _pbProgress.Maximum;
             int nStep = _pbProgress.Value - 1;
             int nLeft = nEndPoint - nStep;
@@ -189,23 +189,23 @@ namespace QBInterface
                 return;
             }
 
-            int nTimeSlice = nTemp - _nStartingPoint;
+            int nTimeSlice = nNow - _nStartingPoint;
             double dblCoef = (double)nTimeSlice / nStep;
-            int nMSec = (int)System.Math.Round(nLeft * dblCoef / (double)1000.0); // seconds
-            TimeSpan ts = TimeSpan.FromSeconds(nMSec);
+            int nSeconds = (int)System.Math.Round(nLeft * dblCoef / (double)1000.0);
+            TimeSpan ts = TimeSpan.FromSeconds(nSeconds);
 
-            String Hours = ts.Seconds + " seconds";
+            String strRemaining = ts.Seconds + " seconds";
             // Minutes are shown whenever hours are, even at zero, so the parts stay in order.
             if (ts.Hours > 0 || ts.Minutes > 0)
             {
-                Hours = ts.Minutes + " minutes " + Hours;
+                strRemaining = ts.Minutes + " minutes " + strRemaining;
             }
             if (ts.Hours > 0)
             {
-                Hours = ts.Hours + " hours " + Hours;
+                strRemaining = ts.Hours + " hours " + strRemaining;
             }
-            Hours = "Estimated time remaining: " + Hours;
-            _lblCountDown.Text = Hours;
+            strRemaining = "Estimated time remaining: " + strRemaining;
+            _lblCountDown.Text = strRemaining;
         }
 
         public void SetWorkStage(String strStage)
@@ -241,7 +241,7 @@ namespace QBInterface
 			Application.DoEvents();
 		}
 
-		public void InitProressPB(int nMin, int nMax)
+		public void InitProgressPB(int nMin, int nMax)
 		{
 			_pbProgress.Minimum = nMin;
 			_pbProgress.Maximum = nMax;
@@ -269,7 +269,7 @@ namespace QBInterface
 			Application.DoEvents();
 		}
 
-        public void ShowYesNowQuestion(String strMsg)
+        public void ShowYesNoQuestion(String strMsg)
 		{
 			_llAct.Visible = true;
 			_llCancel.Visible = true;

@@ -62,6 +62,6 @@ namespace QBInterface
 	/// One export stage, run in the order QBSteps lists.
 	/// </summary>
 	delegate void ProcessStep();
-	delegate void ProcessSigleAbstractTransaction(DataRow[] rTrans);
+	delegate void ProcessSingleAbstractTransaction(DataRow[] rTrans);
 
 }

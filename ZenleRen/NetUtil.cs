@@ -22,7 +22,7 @@ namespace ZenleRen
 			}
 		}
 
-		private bool IsThisComupterName(string strComputerName)
+		private bool IsThisComputerName(string strComputerName)
 		{
 			// Case-sensitive comparison, so a name differing from the local computer name only in
 			// letter case returns false.
@@ -59,7 +59,7 @@ namespace ZenleRen
 		{
 			// Anything IPAddress.Parse accepts is matched against the local host's resolved
 			// addresses; everything else is compared by name.
-			return (IsIP(strCompID) ? IsIPFound(strCompID) : IsThisComupterName(strCompID) );
+			return (IsIP(strCompID) ? IsIPFound(strCompID) : IsThisComputerName(strCompID) );
 		}
 
 		#endregion

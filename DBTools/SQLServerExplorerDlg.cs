@@ -33,7 +33,7 @@ namespace DBTools
 				ArrayList subs = GetSubdirectories (strPath) ;
 				for (int i = 0; i < subs.Count; i++ )
 				{
-					TreeNode tn = new TreeNode (subs[i].ToString () ,1,1) ;
+					TreeNode tn = new TreeNode (subs[i].ToString () ,(int)NodeImage.closedFolder,(int)NodeImage.closedFolder) ;
 					tn.Tag = new NodeData (NodeType.folder, subs[i].ToString ()) ;
 					// Placeholder child, so the folder shows an expand glyph before its contents
 					// are fetched. It is cleared on first expansion.
@@ -43,7 +43,7 @@ namespace DBTools
 				ArrayList files = GetFiles (strPath) ;
 				for (int i = 0; i < files.Count; i++ )
 				{
-					TreeNode tn = new TreeNode (files[i].ToString () ,3,3) ;
+					TreeNode tn = new TreeNode (files[i].ToString () ,(int)NodeImage.file,(int)NodeImage.file) ;
 					tn.Tag = new NodeData (NodeType.file, files[i].ToString ()) ;
 					currentNode.Nodes.Add ( tn ) ;
 				}
@@ -114,7 +114,7 @@ namespace DBTools
 			if ( e.Node == null ) return ;
 			NodeData nd = (NodeData)e.Node.Tag ;
 			if ( nd.Type == NodeType.folder )
-				e.Node.ImageIndex = 2 ;
+				e.Node.ImageIndex = (int)NodeImage.openFolder ;
 
 		}
 
@@ -123,7 +123,7 @@ namespace DBTools
 			if ( e.Node == null ) return ;
 			NodeData nd = (NodeData)e.Node.Tag ;
 			if ( nd.Type == NodeType.folder )
-				e.Node.ImageIndex = 1 ;			
+				e.Node.ImageIndex = (int)NodeImage.closedFolder ;			
 		}
 
 		private AxACTIVESKINLib.AxSkin _skn;
@@ -564,7 +564,7 @@ namespace DBTools
 				{
 					DataRow dr = ds.Tables[0].Rows[i] ;
 					string strDrvText = dr["drive"] + ":\\" + " (" + dr["MB free"].ToString() + " MB free)" ;
-					TreeNode tn = new TreeNode ( strDrvText, 0, 0) ;
+					TreeNode tn = new TreeNode ( strDrvText, (int)NodeImage.drive, (int)NodeImage.drive) ;
 					// The tag keeps only the rooted drive path, without the free-space text.
 					// GetNodePath combines from it, for example "C:\" and "Data" give "C:\Data".
 					tn.Tag = new NodeData (NodeType.drive, dr["drive"] + ":\\") ;

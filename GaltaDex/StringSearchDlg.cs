@@ -301,8 +301,8 @@ namespace GaltaDex
 
     private void _txtWhat_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
     {
-			// 13 is the Enter key. It submits the term without closing the dialog.
-			if( e.KeyChar == 13 )
+			// Enter submits the term without closing the dialog.
+			if( e.KeyChar == (char)Keys.Enter )
 			{
 				FireOKPressed();
 			}

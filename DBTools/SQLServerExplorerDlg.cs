@@ -208,7 +208,6 @@ namespace DBTools
 				// For a selected file, the folder is taken from its parent. The typed name is then
 				// appended, so editing the text box picks a different file in the same folder.
 				tn = tn.Parent ;
-				nd = (NodeData)tn.Tag ;
 			}
 			
 			// Example: folder "C:\Data" and text "x.bak" give "C:\Data\x.bak".
@@ -586,15 +585,11 @@ namespace DBTools
 		/// </summary>
 		private string GetNodePath ( TreeNode tn)
 		{
-			string path = "" ;
-			
 			if ( tn.Parent == null )
 			{
-				path = ((NodeData)tn.Tag).Name ;
-				return path ;
+				return ((NodeData)tn.Tag).Name ;
 			}
-			path =  System.IO.Path.Combine(GetNodePath(tn.Parent), ((NodeData)tn.Tag).Name) ; 
-			return path ;
+			return System.IO.Path.Combine(GetNodePath(tn.Parent), ((NodeData)tn.Tag).Name) ;
 			
 		}
 	}

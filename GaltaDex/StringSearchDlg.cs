@@ -244,9 +244,8 @@ namespace GaltaDex
           this.Location = _settings.Location;
 				}
 			}
-			catch( System.Exception err )
+			catch( System.Exception )
 			{
-				string strDummy = err.Message;
 			}
 		}
 
@@ -275,9 +274,8 @@ namespace GaltaDex
 					isoStream.Close();
 				}
 			}
-			catch( System.Exception err )
+			catch( System.Exception )
 			{
-				string strDummy = err.Message;
 			}
 		}
 

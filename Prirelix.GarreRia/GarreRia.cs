@@ -30,19 +30,14 @@ namespace Prirelix.GarreRia
             { }
             return rkResult;
         }
+        /// <summary>
+        /// The caller learns that the value was not stored, a missing root key included.
+        /// </summary>
         public static void SetValue(string strKey, object val)
         {
-            try
-            {
-                Microsoft.Win32.RegistryKey rk = CreateKey(strKey);
-                rk.SetValue(strKey, val);
-                rk.Close();
-            }
-            catch (System.Exception)
-            {
-                // The caller learns that the value was not stored, a missing root key included.
-                throw;
-            }
+            Microsoft.Win32.RegistryKey rk = CreateKey(strKey);
+            rk.SetValue(strKey, val);
+            rk.Close();
         }
         public static object GetValue(string strKey, string strValue, object defVal)
         {

@@ -1310,7 +1310,7 @@ namespace QBInterface
 					
 					// Payout totals may be stored signed. The absolute value is used on both
 					// lines, so the entry always balances.
-					double dTotal = Math.Abs((double)Convert.ToDouble(row["Total"]));
+					double dTotal = Math.Abs(Convert.ToDouble(row["Total"]));
 
 					jeA.TxnDate.SetValue((DateTime)row["Time"]);
 					IORJournalLine jrnlLDebit = jeA.ORJournalLineList.Append();
@@ -1807,7 +1807,6 @@ namespace QBInterface
 			DataSet ds = new DataSet();
 			SqlDataAdapter ad = new SqlDataAdapter(strSql, VelveVioion.Connection);
 			ad.Fill(ds);
-			DataTable dtSTBL = ds.Tables[0];
 			// init progress 
 			this._qbProgress.InitProgressPB(0, ds.Tables[0].Rows.Count);
 
@@ -2161,11 +2160,10 @@ namespace QBInterface
 			double dNonCashTotal = Convert.ToDouble(row["NonCashTotal"]);
 			double dCashPayment = Math.Round(dNonLATotal - dNonCashTotal, 2);
 			
-			string strNote = "#" + nTransNumber + " - Sale";
 			// This has to be set before ProcessTransactionTenders, because GetAccountID reads it
 			// to choose between the sale and return tender tables.
 			this._nAsStep = dNonLATotal > 0 ? (int)QBSteps.Sale :(int)QBSteps.ReturnA;
-			strNote = "#" + nTransNumber + (dNonLATotal > 0 ? " - Sale" : " - Return");
+			string strNote = "#" + nTransNumber + (dNonLATotal > 0 ? " - Sale" : " - Return");
 			IMsgSetRequest msgSetA = this._qbSession.CreateMsgSetRequest(1, 1);
 			msgSetA.Attributes.OnError = ENRqOnError.roeContinue;			
 			IJournalEntryAdd jrnlAdd = msgSetA.AppendJournalEntryAddRq();	
@@ -2403,7 +2401,7 @@ namespace QBInterface
 					if(strType == "PO" || strType == "Beginning Balance")
 					{
 						adjLineA.ORTypeAdjustment.ValueAdjustment.NewValue.SetValue(Math.Round(dCost, 2));
-						adjLineA.ORTypeAdjustment.ValueAdjustment.NewQuantity.SetValue((double)nQty);
+						adjLineA.ORTypeAdjustment.ValueAdjustment.NewQuantity.SetValue(nQty);
 					}
 					else
 					{
@@ -2622,9 +2620,7 @@ namespace QBInterface
 					else
 					{
 						_qbProgress.SetWorkStage("");
-						string strMessage = "";
-						strMessage = "QuickBooks export completed successfuly.";
-						this._qbProgress.ShowSingleButtonMessage(strMessage);
+						this._qbProgress.ShowSingleButtonMessage("QuickBooks export completed successfuly.");
 						this.WaitToAct();
 					}
 				}

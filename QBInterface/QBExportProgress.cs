@@ -191,7 +191,7 @@ namespace QBInterface
 
             int nTimeSlice = nNow - _nStartingPoint;
             double dblCoef = (double)nTimeSlice / nStep;
-            int nSeconds = (int)System.Math.Round(nLeft * dblCoef / (double)1000.0);
+            int nSeconds = (int)System.Math.Round(nLeft * dblCoef / 1000.0);
             TimeSpan ts = TimeSpan.FromSeconds(nSeconds);
 
             String strRemaining = ts.Seconds + " seconds";

@@ -6,12 +6,12 @@ using System.Runtime.InteropServices;
 
 namespace DBTools
 {
+    /// <summary>
+    /// The NodeImage values are used as image indexes, so they must match the order of the
+    /// images.
+    /// </summary>
     internal enum NodeImage
     {
-        /// <summary>
-        /// The NodeImage values are used as image indexes, so they must match the order of the
-        /// images.
-        /// </summary>
         drive = 0,
         closedFolder = 1,
         openFolder = 2,
